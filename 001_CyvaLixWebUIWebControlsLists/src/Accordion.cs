@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using System.Web.UI;
@@ -156,7 +155,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists
             }
             if (DisplayItemCount)
             {
-                view.RowFilter = GroupField + " = '" + (groupName ?? "").Replace("'", "''") + "'";
+                view.RowFilter = GroupFieldInternalName + " = '" + (groupName ?? "").Replace("'", "''") + "'";
                 groupFieldValue = groupFieldValue + " (" + view.Count + ")";
                 view.RowFilter = null;
             }

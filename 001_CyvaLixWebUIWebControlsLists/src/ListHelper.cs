@@ -8,14 +8,11 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.JSGrid;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using CyvaLix.Web.UI.WebControls.Lists.Utils;
 
 namespace CyvaLix.Web.UI.WebControls.Lists
 {

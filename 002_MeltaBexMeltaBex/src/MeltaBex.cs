@@ -11,7 +11,6 @@ using CyvaLix.Web.UI.WebControls.Lists.WebParts;
 using System.Xml.Serialization;
 using Microsoft.SharePoint;
 using System.Security.Permissions;
-using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 

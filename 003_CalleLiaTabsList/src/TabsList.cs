@@ -1,7 +1,5 @@
-using CyvaLix.Web.UI.WebControls.Editors;
 using CyvaLix.Web.UI.WebControls.Lists;
 using CyvaLix.Web.UI.WebControls.Lists.Editors;
-using CyvaLix.Web.UI.WebControls.Lists.Filters;
 using CyvaLix.Web.UI.WebControls.Lists.WebParts;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;

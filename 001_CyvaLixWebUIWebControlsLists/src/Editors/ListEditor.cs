@@ -7,7 +7,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using CyvaLix.Web.UI.WebControls.Lists.WebParts;
-using Microsoft.SharePoint.Administration;
 using System.Collections;
 
 namespace CyvaLix.Web.UI.WebControls.Lists.Editors

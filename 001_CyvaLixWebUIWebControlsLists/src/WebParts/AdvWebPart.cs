@@ -51,5 +51,15 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
             get { return _DetailsTemplate; }
             set { _DetailsTemplate = value; }
         }
+
+        /// <summary>
+        /// Hands on the editor for the settings that the default property editor hides.
+        /// </summary>
+        public override EditorPartCollection CreateEditorParts()
+        {
+            AdvListEditor editor = new AdvListEditor();
+            editor.ID = "AdvEditor";
+            return new EditorPartCollection(base.CreateEditorParts(), new EditorPart[] { editor });
+        }
     }
 }

@@ -14,7 +14,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Administration;
 using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
 
 namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
@@ -207,6 +206,15 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
         }
 
 
+
+        /// <summary>
+        /// No editor parts of its own; the parts add theirs. Mono's WebPart lacks this IWebEditable
+        /// member, which .NET's WebPart has.
+        /// </summary>
+        public virtual EditorPartCollection CreateEditorParts()
+        {
+            return EditorPartCollection.Empty;
+        }
 
         /// <summary>
         /// A non-empty SiteName opens a web from that URL. Otherwise the web comes from the current
@@ -531,7 +539,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
                                                     listWebPart.ContentSortingField = arrayRawData[6];
                                                     listWebPart.ContentSortingFieldDirection = arrayRawData[7];
                                                     listWebPart.GroupTemplate = arrayRawData[8];
-                                                    listWebPart.ContentType = (arrayRawData[9] == "Listfield" ? ListContentType.Listfield : ListContentType.Content);
+                                                    listWebPart.ContentType = (arrayRawData[9] == "ListField" ? ListContentType.ListField : ListContentType.Template);
                                                     listWebPart.ContentField = arrayRawData[10];
                                                     listWebPart.ContentTemplate = arrayRawData[11];
 
@@ -551,7 +559,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
                                                 this.ContentSortingField = arrayRawData[6];
                                                 this.ContentSortingFieldDirection = arrayRawData[7];
                                                 this.GroupTemplate = arrayRawData[8];
-                                                this.ContentType = (arrayRawData[9] == "Listfield" ? ListContentType.Listfield : ListContentType.Content);
+                                                this.ContentType = (arrayRawData[9] == "ListField" ? ListContentType.ListField : ListContentType.Template);
                                                 this.ContentField = arrayRawData[10];
                                                 this.ContentTemplate = arrayRawData[11];
 
