@@ -1,0 +1,4 @@
+using System.Web.UI;
+
+[assembly: WebResource("MeltaBex.Altjquery.min.js", "text/javascript")]
+[assembly: WebResource("MeltaBex.AccordionList.js", "text/javascript")]
