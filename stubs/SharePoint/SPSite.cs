@@ -230,9 +230,11 @@ namespace Microsoft.SharePoint
         public SPWeb Web { get; }
         public SPSite Site { get { return Web.Site; } }
 
-        /// <summary>The web that the URL names, opened for the user with that login (null: anonymous).</summary>
-        public static SPContext Open(string url, string login)
+        /// <summary>The web that a request's path names on the farm's host, opened for the user
+        /// with that login (none: anonymous).</summary>
+        public static SPContext Open(string path, string login)
         {
+            string url = new Uri((string)SPFarmFile.Current.Document.Root.Element("site").Attribute("url")).GetLeftPart(UriPartial.Authority) + path.TrimEnd('/');
             SPUser user = string.IsNullOrEmpty(login) ? null : SPFarmFile.Current.UserByLogin(login) ?? new SPUser(login);
             return new SPContext(new SPSite(new SPSite(url), user).OpenWeb());
         }
