@@ -335,7 +335,7 @@ namespace Microsoft.SharePoint
             get
             {
                 if (fieldId == SPBuiltInFieldId.EncodedAbsUrl)
-                    return ParentList.ParentWeb.Url + ParentList.RootFolderUrl.Substring(ParentList.ParentWeb.ServerRelativeUrl.TrimEnd('/').Length) + "/" + Uri.EscapeDataString(Name);
+                    return ParentList.ParentWeb.Url + Uri.EscapeUriString(ParentList.RootFolderUrl.Substring(ParentList.ParentWeb.ServerRelativeUrl.TrimEnd('/').Length) + "/" + Name);
                 return Get(Fields[fieldId]);
             }
             set { Set(Fields[fieldId], value); }
