@@ -72,12 +72,19 @@ namespace Tests
             document.Save(to);
         }
 
-        /// <summary>Sets a property of a part in a page file, as a .webpart file does.</summary>
+        /// <summary>Sets properties of a part in a page file, as a .webpart file does.</summary>
         public static Action<XDocument> Set(string partId, params string[] namesAndValues)
         {
             return page =>
             {
-                XElement part = page.Root.Elements("part").First(p => (string)p.Attribute("id") == partId);
+                XElement part = page.Root.Elements("part").FirstOrDefault(p => (string)p.Attribute("id") == partId);
+                if (part == null)
+                {
+                    // A new part: a copy of the first part of the type that the ID starts with.
+                    part = new XElement(page.Root.Elements("part").First(p => partId.StartsWith(Regex.Replace((string)p.Attribute("id"), "[0-9]+$", ""))));
+                    part.SetAttributeValue("id", partId);
+                    page.Root.Add(part);
+                }
                 for (int i = 0; i < namesAndValues.Length; i += 2)
                 {
                     part.Elements("property").Where(p => (string)p.Attribute("name") == namesAndValues[i]).Remove();
@@ -90,6 +97,12 @@ namespace Tests
         {
             using (WebClient client = new WebClient())
                 return client.DownloadString("http://127.0.0.1:" + port + "/?" + query);
+        }
+
+        /// <summary>The chrome and contents of the part with that ID.</summary>
+        public static string Part(string page, string partId)
+        {
+            return Regex.Match(page, "<div class=\"WebPart\" id=\"" + partId + "\">.*?(?=<div class=\"WebPart\"|</form>)", RegexOptions.Singleline).Value;
         }
 
         /// <summary>Posts the page's form back as a browser does, with the given fields changed.</summary>

@@ -58,7 +58,7 @@ namespace Tests
         [InlineData("Notes", "<b>Bold</b> idea")]
         [InlineData("ProjectCode", "P-1")]
         [InlineData(Category, "Design")]
-        [InlineData("Attachment", "http://intranet/Lists/Projects/Attachments/1/brief.txt")]
+        [InlineData("Attachment", "http://intranet.contoso.com/Lists/Projects/Attachments/1/brief.txt")]
         public void FieldValuesAreShownByTheirType(string field, string expected)
         {
             Assert.Equal(expected, helper.GetItemFieldValue(Item(1), field));
@@ -79,7 +79,7 @@ namespace Tests
             ListHelper documents = new ListHelper(ListContentType.Template, SPContext.Current.Web.Lists["Documents"], null, "", null, null, null, null, null, null);
             SPListItem plan = documents.List.GetItemById(1);
             Assert.Equal("Project plan.docx", documents.GetItemFieldValue(plan, "Name"));
-            Assert.Equal("http://intranet/Shared%20Documents/Project%20plan.docx", documents.GetItemFieldValue(plan, "Name.Url"));
+            Assert.Equal("http://intranet.contoso.com/Shared%20Documents/Project%20plan.docx", documents.GetItemFieldValue(plan, "Name.Url"));
         }
 
         [Fact]
