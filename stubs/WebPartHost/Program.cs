@@ -29,8 +29,9 @@ namespace WebPartHost
                 else throw new ArgumentException("Unknown option " + args[i]);
             }
 
-            RequestHost host = (RequestHost)ApplicationHost.CreateApplicationHost(typeof(RequestHost), "/", root);
-            host.Load(farm ?? WorkingCopy(root, "farm.xml"), page ?? WorkingCopy(root, "page.xml"));
+            farm = farm ?? WorkingCopy(root, "farm.xml");
+            page = page ?? WorkingCopy(root, "page.xml");
+            RequestHost host = Start(root, farm, page);
 
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -43,6 +44,12 @@ namespace WebPartHost
                 {
                     Serve(host, context);
                 }
+                catch (AppDomainUnloadedException)
+                {
+                    // ASP.NET unloads the application when web.config or bin/ changes: start it again.
+                    host = Start(root, farm, page);
+                    Serve(host, context);
+                }
                 catch (Exception e)
                 {
                     Console.Error.WriteLine(e);
@@ -50,6 +57,13 @@ namespace WebPartHost
                 }
                 context.Response.Close();
             }
+        }
+
+        private static RequestHost Start(string root, string farm, string page)
+        {
+            RequestHost host = (RequestHost)ApplicationHost.CreateApplicationHost(typeof(RequestHost), "/", root);
+            host.Load(farm, page);
+            return host;
         }
 
         /// <summary>A run works on a copy of the example file, never on the one that ships.</summary>

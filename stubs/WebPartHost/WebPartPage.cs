@@ -82,6 +82,12 @@ namespace WebPartHost
             pane.Controls.Add(new LiteralControl("</div>"));
         }
 
+        /// <summary>No indenting: Mono writes it into a text area's text, which each post would grow.</summary>
+        protected override HtmlTextWriter CreateHtmlTextWriter(System.IO.TextWriter tw)
+        {
+            return new HtmlTextWriter(tw, string.Empty);
+        }
+
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);

@@ -277,7 +277,8 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
 
         /// <summary>
         /// Lists every web in the site collection the user can view, then selects the saved site,
-        /// or the current web when none is saved, before lists are loaded from it.
+        /// or the current web when none is saved, before lists are loaded from it; on a postback
+        /// the chosen site stays.
         /// </summary>
         protected void CreateSiteDDL()
         {
@@ -301,6 +302,9 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
 
                     ListWebPart webpart = (ListWebPart)base.WebPartToEdit;
 
+                    // On a postback the site chosen in the pane stays selected, so that it matches
+                    // the lists that its view state brings back.
+                    if (!Page.IsPostBack)
                     if (!String.IsNullOrEmpty(webpart.SiteName))
                     {
                         foreach (ListItem li in ddlSite.Items)

@@ -1,0 +1,51 @@
+using System.Collections.Generic;
+using System.IO;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The tool pane (?edit=) with the parts' editors.</summary>
+    public class ToolPaneTests
+    {
+        private const string Team = "http://intranet.contoso.com/team";
+        private const string Tasks = "0b1e5a6e-0000-4000-8000-000000000005";
+        private const string Status = "f5000000-0000-4000-8000-000000000001";
+
+        private static string Selected(string value)
+        {
+            return "<option selected=\"selected\" value=\"" + value + "\">";
+        }
+
+        [Theory]
+        [InlineData("MeltaBex1", "ACEditor", "Accordion Connection")]
+        [InlineData("TabsList1", "TBEditor", "Tabs Connection")]
+        public void ListEditorSyncsPicksAnotherListAndFieldAndSaves(string part, string editor, string title)
+        {
+            using (Host host = new Host())
+            {
+                string query = "user=contoso%5Calice&edit=" + part;
+                string pane = host.Get(query);
+                Assert.Contains("<legend>" + title + "</legend>", pane);
+                Assert.Contains(Selected("http://intranet.contoso.com") + "Root (current)</option>", pane);
+                Assert.Contains(Selected("0b1e5a6e-0000-4000-8000-000000000001") + "Projects</option>", pane);
+                Assert.Contains(Selected("f1000000-0000-4000-8000-000000000001") + "Category</option>", pane);
+
+                pane = host.Post(pane, query, new Dictionary<string, string> { { editor + "$ctl00", Team }, { "__EVENTTARGET", editor + "$ctl00" } });
+                Assert.Contains(Selected(Tasks) + "Tasks</option>", pane);
+
+                var choices = new Dictionary<string, string> { { editor + "$ctl03", Status }, { "OK", "OK" } };
+                if (pane.Contains("name=\"" + editor + "$ctl08\""))
+                    choices[editor + "$ctl08"] = "fa564e0f-0c70-4ab9-b863-0177e6ddd247";
+                string page = host.Post(pane, query, choices);
+                Assert.DoesNotContain("class=\"ToolPane\"", page);
+                Assert.Contains(">Open</a>", Host.Part(page, part));
+                Assert.Contains("Write report", Host.Part(page, part));
+
+                pane = host.Get(query);
+                Assert.Contains(Selected(Team) + "/team</option>", pane);
+                Assert.Contains(Selected(Tasks) + "Tasks</option>", pane);
+                Assert.Contains(Selected(Status) + "Status</option>", pane);
+            }
+        }
+    }
+}
