@@ -127,7 +127,7 @@ namespace Tests
             {
                 string name = Attribute(input.Value, "name"), type = Attribute(input.Value, "type");
                 if (name == null || type == "submit" || ((type == "radio" || type == "checkbox") && !input.Value.Contains("checked"))) continue;
-                fields[name] = WebUtility.HtmlDecode(Attribute(input.Value, "value") ?? "on");
+                fields[name] = WebUtility.HtmlDecode(Attribute(input.Value, "value") ?? (type == "checkbox" ? "on" : ""));
             }
             foreach (Match select in Regex.Matches(page, "<select[^>]*name=\"([^\"]*)\"[^>]*>(.*?)</select>", RegexOptions.Singleline))
             {

@@ -47,5 +47,56 @@ namespace Tests
                 Assert.Contains(Selected(Status) + "Status</option>", pane);
             }
         }
+    
+        [Fact]
+        public void FieldOrTemplateSwitch()
+        {
+            using (Host host = new Host())
+            {
+                string query = "user=contoso%5Calice&edit=MeltaBex1";
+                string pane = host.Get(query);
+                Assert.Contains("name=\"ACEditor$ctl09\"", pane);
+                Assert.DoesNotContain("name=\"ACEditor$ctl08\"", pane);
+
+                pane = host.Post(pane, query, new Dictionary<string, string> { { "ACEditor$ctl07", "0" } });
+                Assert.DoesNotContain("name=\"ACEditor$ctl09\"", pane);
+                Assert.Contains("name=\"ACEditor$ctl08\"", pane);
+            }
+        }
+
+        [Fact]
+        public void AdvListEditorRoundTripAndInvalidSiteUrl()
+        {
+            using (Host host = new Host())
+            {
+                string query = "user=contoso%5Calice&edit=AdvWebPart1";
+                string pane = host.Get(query);
+                Assert.Contains(Selected("Events") + "Events</option>", pane);
+                Assert.Contains("<option value=\"Calendar\">Calendar</option>", pane);
+                Assert.Contains("<a href=\"javascript:OpenInfotContent();\"> (i)</a>", pane);
+                Assert.Contains("<a href=\"javascript:OpenInfotDetails();\"> (i)</a>", pane);
+
+                string invalid = host.Post(pane, query, new Dictionary<string, string> { { "AdvEditor$ctl00", "http://nowhere.example" } });
+                Assert.Contains("alert('Site Url is invalid!');", invalid);
+                Assert.Equal("", Host.Form(invalid)["AdvEditor$ctl00"]);
+
+                pane = host.Post(pane, query, new Dictionary<string, string> { { "AdvEditor$ctl00", "http://intranet.contoso.com" } });
+                Assert.DoesNotContain("alert(", pane);
+                host.Post(pane, query, new Dictionary<string, string>
+                {
+                    { "AdvEditor$ctl02", "Calendar" }, { "AdvEditor$ctl03", "[Row.Title]" }, { "AdvEditor$ctl04", "[Row.Location]" },
+                    { "AdvEditor$ctl05", "on" }, { "AdvEditor$ctl06", "/e?ID=[Row.ItemID]" }, { "OK", "OK" }
+                });
+                string saved = File.ReadAllText(host.PagePath);
+                foreach (string property in new[] { "SiteUrl\">http://intranet.contoso.com<", "ListName\">Events<", "ViewName\">Calendar<",
+                    "ContentTemplate\">[Row.Title]<", "DetailsTemplate\">[Row.Location]<", "UseTitleUrl\">True<", "TitleUrl\">/e?ID=[Row.ItemID]<" })
+                    Assert.Contains("<property name=\"" + property, saved);
+
+                pane = host.Get(query);
+                Assert.Contains(Selected("Calendar") + "Calendar</option>", pane);
+                Assert.Contains("value=\"http://intranet.contoso.com\"", pane);
+                Assert.Contains("[Row.Location]</textarea>", pane);
+            }
+        }
     }
 }
