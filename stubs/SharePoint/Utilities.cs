@@ -95,11 +95,12 @@ namespace Microsoft.SharePoint.WebPartPages
             return parts;
         }
 
-        /// <summary>Stores every [Personalizable] property of the part with that ID.</summary>
+        /// <summary>Stores every [Personalizable] property of the part with that ID, and its Title, which
+        /// .NET's WebPart marks so and Mono's does not.</summary>
         public void SavePart(WebPart part)
         {
             XElement element = document.Root.Elements("part").First(p => (string)p.Attribute("id") == part.ID);
-            foreach (PropertyInfo info in part.GetType().GetProperties().Where(p => p.IsDefined(typeof(PersonalizableAttribute), true)))
+            foreach (PropertyInfo info in part.GetType().GetProperties().Where(p => p.IsDefined(typeof(PersonalizableAttribute), true) || p.Name == "Title"))
             {
                 element.Elements("property").Where(p => (string)p.Attribute("name") == info.Name).Remove();
                 object value = info.GetValue(part);
