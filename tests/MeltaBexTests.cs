@@ -66,6 +66,22 @@ namespace Tests
         }
 
         [Fact]
+        public void LicenceKeyFromAppSettingsAndLicenseFile()
+        {
+            using (Host host = new Host(appSettings: new Dictionary<string, string> { { "AEMC", "AEMC-4-1-2-3-22" } }))
+            {
+                Assert.Contains("<br />Invalid License Key", Host.Part(host.Get(Alice), "MeltaBex1"));
+                Assert.Contains("<property name=\"InstallDate\"></property>", System.IO.File.ReadAllText(host.PagePath));
+            }
+            using (Host host = new Host())
+            {
+                // The feature folder beside _layouts, in the Windows path form that the part builds.
+                System.IO.File.WriteAllText(System.IO.Path.Combine(host.Folder, "\\Features\\VEAAccorionList\\License.txt"), "AEWB-1-50-60-3-12");
+                Assert.Contains("<br />Invalid License Key", Host.Part(host.Get(Alice), "MeltaBex1"));
+            }
+        }
+
+        [Fact]
         public void ReadersWithoutRightsAreTold()
         {
             using (Host host = new Host())
