@@ -45,7 +45,11 @@ after(async () => {
 
 // Which of the three sections (Build, Design, Test) are showing.
 const open = (part) => page.evaluate((id) => [0, 1, 2].map((i) => document.getElementById(`${id}_Acc_UL${i}`).offsetParent !== null), part);
-const click = (part, index) => page.click(`#${part}_Acc_group${index} > a`);
+// A header's javascript: link runs after the click returns: give it time.
+const click = async (part, index) => {
+  await page.click(`#${part}_Acc_group${index} > a`);
+  await page.waitForTimeout(300);
+};
 
 test("accordion: section 0 open, a click opens another and closes the first, a second click leaves it open", async () => {
   assert.deepStrictEqual(await open("MeltaBex1"), [true, false, false]);
@@ -74,6 +78,7 @@ test("tabs: jQuery UI's theme, the first group's panel showing, a click shows an
   assert.strictEqual(await page.evaluate(() => getComputedStyle(document.querySelector("#TabsList1_Tabs .ui-tabs-nav")).borderStyle), "solid");
   assert.deepStrictEqual(await showing(), [true, false, false]);
   await page.click('a[href="#TabsList1_Tabs_1"]');
+  await page.waitForTimeout(300);
   assert.deepStrictEqual(await showing(), [false, true, false]);
   const scripts = await page.evaluate(() => [...document.scripts].map((s) => s.src).filter((s) => s.includes("WebResource")));
   assert.strictEqual(scripts.length, 3);
