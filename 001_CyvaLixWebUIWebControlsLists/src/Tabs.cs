@@ -23,11 +23,8 @@ namespace CyvaLix.Web.UI.WebControls.Lists
         public string ContentBeginCode { get; set; }
         public string ContentEndCode { get; set; }
 
-        public SPList List { get; set; }
-        public string GroupField { get; set; }
         public string GroupTemplate { get; set; }
         public string ContentField { get; set; }
-        public string ContentTemplate { get; set; }
         public string GroupBackgroundColor { get; set; }
 
         public int TitleFontSize { get; set; }
@@ -36,10 +33,6 @@ namespace CyvaLix.Web.UI.WebControls.Lists
         public Tabs(ListContentType contentType, SPList list, string viewName, string contentTemplate, string groupField,
                         string groupSortingField, string groupSortingFieldDirection, string contentSortingField, string contentSortingFieldDirection, string connection)
         {
-            this.List = list;
-            this.ContentTemplate = contentTemplate;
-            this.GroupField = groupField;
-
             helper = new ListHelper(contentType, list, viewName, contentTemplate, groupField, groupSortingField, groupSortingFieldDirection, contentSortingField, contentSortingFieldDirection, connection);
         }
 
@@ -63,7 +56,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists
             string groupFieldValue;
             if (string.IsNullOrEmpty(GroupTemplate) || GroupTemplate == "[WebPart.Group]")
             {
-                groupFieldValue = helper.GetItemFieldValue(item, GroupField);
+                groupFieldValue = helper.GetItemFieldValue(item, helper.GroupField);
             }
             else
             {
@@ -114,11 +107,11 @@ namespace CyvaLix.Web.UI.WebControls.Lists
 
                 foreach (DataRowView row in dataView)
                 {
-                    SPListItem item = List.GetItemById((int)row["id"]);
+                    SPListItem item = helper.List.GetItemById((int)row["id"]);
 
                     if (SPContext.Current.Web.CurrentUser == null || item.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser, SPBasePermissions.ViewListItems))
                     {
-                        string currentGroup = helper.GetItemFieldValue(item, GroupField);
+                        string currentGroup = helper.GetItemFieldValue(item, helper.GroupField);
                         if (string.IsNullOrEmpty(currentGroup))
                         {
                             currentGroup = null;
@@ -136,13 +129,13 @@ namespace CyvaLix.Web.UI.WebControls.Lists
                         if ((LimitItemCount == 0 || itemCount <= LimitItemCount) && (!UseAjax || panels.Count == 1))
                         {
                             string itemContent;
-                            if (string.IsNullOrEmpty(ContentTemplate))
+                            if (string.IsNullOrEmpty(helper.ContentTemplate))
                             {
                                 itemContent = helper.GetItemFieldValue(item, ContentField);
                             }
                             else
                             {
-                                itemContent = helper.GetTemplate(ContentTemplate, item);
+                                itemContent = helper.GetTemplate(helper.ContentTemplate, item);
                             }
                             panels[panels.Count - 1].AppendLine(helper.InBrokenTableMode() ? itemContent : "<p>" + itemContent + "</p>");
                         }

@@ -13,12 +13,12 @@ namespace Microsoft.SharePoint
     public class SPFarmFile
     {
         public static SPFarmFile Current { get; private set; }
-        public string Path { get; }
+        private readonly string path;
         internal XDocument Document { get; }
 
         private SPFarmFile(string path)
         {
-            Path = path;
+            this.path = path;
             Document = XDocument.Load(path);
         }
 
@@ -29,7 +29,7 @@ namespace Microsoft.SharePoint
 
         internal void Save()
         {
-            lock (this) Document.Save(Path);
+            lock (this) Document.Save(path);
         }
 
         internal IEnumerable<SPUser> Users
@@ -57,7 +57,7 @@ namespace Microsoft.SharePoint
             LoginName = Name = login;
         }
 
-        public int ID { get; }
+        internal int ID { get; }
         public string Name { get; }
         public string LoginName { get; }
     }
@@ -142,8 +142,6 @@ namespace Microsoft.SharePoint
 
         private string RequestUrl { get; }
 
-        public string Url { get { return (string)Element.Attribute("url"); } }
-
         /// <summary>The web that the URL given to the constructor names.</summary>
         public SPWeb OpenWeb()
         {
@@ -216,7 +214,7 @@ namespace Microsoft.SharePoint
         private const string Key = "Microsoft.SharePoint.SPContext";
         [ThreadStatic] private static SPContext current;
 
-        public SPContext(SPWeb web)
+        private SPContext(SPWeb web)
         {
             Web = web;
         }

@@ -63,12 +63,12 @@ namespace Microsoft.SharePoint.WebPartPages
     public class SPWebPartPageFile
     {
         public static SPWebPartPageFile Current { get; private set; }
-        public string Path { get; }
+        private readonly string path;
         private readonly XDocument document;
 
         private SPWebPartPageFile(string path)
         {
-            Path = path;
+            this.path = path;
             document = XDocument.Load(path);
         }
 
@@ -108,7 +108,7 @@ namespace Microsoft.SharePoint.WebPartPages
                     element.Add(new XElement("property", new XAttribute("name", info.Name),
                         TypeDescriptor.GetConverter(info.PropertyType).ConvertToInvariantString(value)));
             }
-            lock (this) document.Save(Path);
+            lock (this) document.Save(path);
         }
     }
 
