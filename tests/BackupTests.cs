@@ -54,6 +54,7 @@ namespace Tests
                 Assert.Contains(">Design</a>", Host.Part(page, "MeltaBex1"));
                 Assert.Contains("<property name=\"GroupField\">" + Category + "</property>", File.ReadAllText(host.PagePath));
                 Assert.Equal("True", (string)Records(host.FarmPath).First().Attribute("Restored"));
+                Assert.Contains("<option selected=\"selected\" value=\"" + Category + "\">Category</option>", host.Get(Alice + "&edit=MeltaBex1"));
             }
 
             using (Host host = new Host(tabsTitle, Settings("restore", "CW.BackupTool.ChangeDomainPrefix", "portal"), example => example.Root.ReplaceWith(farm)))

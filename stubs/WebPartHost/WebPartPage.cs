@@ -43,6 +43,8 @@ namespace WebPartHost
             Controls.Add(form);
             Controls.Add(new LiteralControl("</body>\n</html>"));
 
+            // No WebPartManager on the page: Mono's WebPart.SetPersonalizationDirty, which initLicence
+            // calls when there is one, throws; the save after each request keeps InstallDate instead.
             parts = SPWebPartPageFile.Current.CreateParts();
             Zone zone = new Zone();
             foreach (WebPart part in parts)
