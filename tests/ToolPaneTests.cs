@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Tests
@@ -28,6 +29,7 @@ namespace Tests
                 Assert.Contains("<legend>" + title + "</legend>", pane);
                 Assert.Contains(Selected("http://intranet.contoso.com") + "Root (current)</option>", pane);
                 Assert.Contains(Selected("0b1e5a6e-0000-4000-8000-000000000001") + "Projects</option>", pane);
+                Assert.Single(Regex.Matches(pane, ">Projects</option>"));
                 Assert.Contains(Selected("f1000000-0000-4000-8000-000000000001") + "Category</option>", pane);
 
                 pane = host.Post(pane, query, new Dictionary<string, string> { { editor + "$ctl00", Team }, { "__EVENTTARGET", editor + "$ctl00" } });

@@ -343,6 +343,8 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
 
         protected void CreateListDDL()
         {
+            // CreateSiteDDL has filled the list already; without this each list shows twice.
+            ddlList.Items.Clear();
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 using (SPSite site = new SPSite(ddlSite.SelectedValue))
