@@ -124,6 +124,12 @@ namespace Microsoft.SharePoint
             }
         }
 
+        /// <summary>The root folder's URL part after the web's URL.</summary>
+        internal string RootFolderWebRelativeUrl
+        {
+            get { return RootFolderUrl.Substring(ParentWeb.ServerRelativeUrl.TrimEnd('/').Length); }
+        }
+
         public string DefaultDisplayFormUrl
         {
             get { return RootFolderUrl + (BaseType == SPBaseType.DocumentLibrary ? "/Forms" : "") + "/DispForm.aspx"; }
@@ -299,7 +305,7 @@ namespace Microsoft.SharePoint
 
         public string UrlPrefix
         {
-            get { return item.ParentList.ParentWeb.Url + item.ParentList.RootFolderUrl.Substring(item.ParentList.ParentWeb.ServerRelativeUrl.TrimEnd('/').Length) + "/Attachments/" + item.ID + "/"; }
+            get { return item.ParentList.ParentWeb.Url + item.ParentList.RootFolderWebRelativeUrl + "/Attachments/" + item.ID + "/"; }
         }
 
         public IEnumerator GetEnumerator()
@@ -335,7 +341,7 @@ namespace Microsoft.SharePoint
             get
             {
                 if (fieldId == SPBuiltInFieldId.EncodedAbsUrl)
-                    return ParentList.ParentWeb.Url + Uri.EscapeUriString(ParentList.RootFolderUrl.Substring(ParentList.ParentWeb.ServerRelativeUrl.TrimEnd('/').Length) + "/" + Name);
+                    return ParentList.ParentWeb.Url + Uri.EscapeUriString(ParentList.RootFolderWebRelativeUrl + "/" + Name);
                 return Get(Fields[fieldId]);
             }
             set { Set(Fields[fieldId], value); }
