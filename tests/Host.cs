@@ -115,7 +115,7 @@ namespace Tests
                 client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
                 string body = string.Join("&", fields.Select(f => f.Key + "=" + Uri.EscapeDataString(f.Value)));
                 try { return client.UploadString("http://127.0.0.1:" + port + "/default.aspx?" + query, body); }
-                catch (WebException e) { throw new Exception(new System.IO.StreamReader(e.Response.GetResponseStream()).ReadToEnd().Split(new[] { "<body>" }, StringSplitOptions.None)[1].Substring(0, 2500)); }
+                catch (WebException e) { throw new Exception(new StreamReader(e.Response.GetResponseStream()).ReadToEnd(), e); }
             }
         }
 
