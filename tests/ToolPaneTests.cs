@@ -86,18 +86,20 @@ namespace Tests
                 Assert.DoesNotContain("alert(", pane);
                 host.Post(pane, query, new Dictionary<string, string>
                 {
-                    { "AdvEditor$ctl02", "Calendar" }, { "AdvEditor$ctl03", "[Row.Title]" }, { "AdvEditor$ctl04", "[Row.Location]" },
+                    { "AdvEditor$ctl02", "Calendar" }, { "AdvEditor$ctl03", "<b>[Row.Title]</b>" }, { "AdvEditor$ctl04", "<p>[Row.Location]</p>" },
                     { "AdvEditor$ctl05", "on" }, { "AdvEditor$ctl06", "/e?ID=[Row.ItemID]" }, { "OK", "OK" }
                 });
                 string saved = File.ReadAllText(host.PagePath);
                 foreach (string property in new[] { "SiteUrl\">http://intranet.contoso.com<", "ListName\">Events<", "ViewName\">Calendar<",
-                    "ContentTemplate\">[Row.Title]<", "DetailsTemplate\">[Row.Location]<", "UseTitleUrl\">True<", "TitleUrl\">/e?ID=[Row.ItemID]<" })
+                    "ContentTemplate\">&lt;b&gt;[Row.Title]&lt;/b&gt;<", "DetailsTemplate\">&lt;p&gt;[Row.Location]&lt;/p&gt;<", "UseTitleUrl\">True<", "TitleUrl\">/e?ID=[Row.ItemID]<" })
                     Assert.Contains("<property name=\"" + property, saved);
 
                 pane = host.Get(query);
                 Assert.Contains(Selected("Calendar") + "Calendar</option>", pane);
                 Assert.Contains("value=\"http://intranet.contoso.com\"", pane);
-                Assert.Contains("[Row.Location]</textarea>", pane);
+                Assert.Contains("&lt;p&gt;[Row.Location]&lt;/p&gt;</textarea>", pane);
+                pane = host.Post(pane, query, new Dictionary<string, string> { { "AdvEditor$ctl02", "" } });
+                Assert.Contains("&lt;b&gt;[Row.Title]&lt;/b&gt;</textarea>", pane);
             }
         }
     }
