@@ -41,6 +41,9 @@ namespace Tests
                 DateTime written = File.GetLastWriteTimeUtc(host.FarmPath);
                 Assert.Contains("Entry found, replacing value<br>", host.Get(Alice + "&AccordionDebug=1"));
                 Assert.Equal(written, File.GetLastWriteTimeUtc(host.FarmPath));
+                // The trace is only for a site collection administrator.
+                Assert.DoesNotContain("siteName =", host.Get("AccordionDebug=1"));
+                Assert.DoesNotContain("siteName =", host.Get("user=contoso%5Ccarol&AccordionDebug=1"));
 
                 Assert.Equal(new[] { "Projects", "Tabs" }, Records(host.FarmPath).Select(r => (string)r.Attribute("Identification")));
                 Assert.StartsWith("http://intranet.contoso.com¨;---;0b1e5a6e-0000-4000-8000-000000000001¨;---;¨;---;" + Category + "¨;---;", (string)Records(host.FarmPath).First().Attribute("Content"));
@@ -74,7 +77,7 @@ namespace Tests
             using (Host host = new Host(appSettings: Settings("copy")))
                 Assert.Contains("<br>Invalid backup mode, define 'backup' or 'restore'<br>", Host.Part(host.Get(Alice), "MeltaBex1"));
             using (Host host = new Host(appSettings: Settings("restore")))
-                Assert.Contains("<No record found for current web part!>", Host.Part(host.Get(Alice), "TabsList1"));
+                Assert.Contains("<br>No record found for current web part!<br>", Host.Part(host.Get(Alice), "TabsList1"));
         }
     }
 }

@@ -93,10 +93,11 @@ namespace Tests
             };
         }
 
-        public string Get(string query)
+        /// <summary>path names a web below the root, such as "team/".</summary>
+        public string Get(string query, string path = "")
         {
             using (WebClient client = new WebClient())
-                return client.DownloadString("http://127.0.0.1:" + port + "/?" + query);
+                return client.DownloadString("http://127.0.0.1:" + port + "/" + path + "?" + query);
         }
 
         /// <summary>The chrome and contents of the part with that ID.</summary>

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading.Tasks;
 using CyvaLix.Web.UI.WebControls.Lists;
 using Microsoft.SharePoint;
 using Xunit;
@@ -71,6 +72,24 @@ namespace Tests
             Assert.Equal("&lt;Web &amp; site&gt;", helper.GetItemFieldValue(Item(2), "Title"));
             Assert.Null(helper.GetItemFieldValue(Item(2), "Link"));
             Assert.Contains("Row not found: Nope</span>", helper.GetItemFieldValue(Item(2), "Nope"));
+        }
+
+        [Fact]
+        public void APersonFieldCanHoldAGroup()
+        {
+            Item(2)["Team"] = "3;#Carol Clark;#9;#Designers";
+            Item(2)["Owner"] = "9;#Designers";
+            Assert.Equal("Carol Clark, Designers", helper.GetItemFieldValue(Item(2), "Team"));
+            Assert.Equal("Designers", helper.GetItemFieldValue(Item(2), "Owner"));
+        }
+
+        [Fact]
+        public void AValueHoldingARowTokenIsNotReplacedAgain()
+        {
+            Item(2)["Title"] = "See [Row.Title]";
+            Task<string> template = Task.Run(() => helper.GetTemplate("[Row.Title]", Item(2)));
+            Assert.True(template.Wait(10000), "The template did not end.");
+            Assert.StartsWith("See [Row", template.Result);
         }
 
         [Fact]

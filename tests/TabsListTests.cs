@@ -58,6 +58,17 @@ namespace Tests
         }
 
         [Fact]
+        public void AnEmptyListNameShowsNoList()
+        {
+            using (Host host = new Host(Host.Set("TabsList1", "ListName", "") + Host.Set("MeltaBex1", "ListName", "")))
+            {
+                string html = host.Get(Alice);
+                Assert.DoesNotContain("TabsList1_Tabs", Host.Part(html, "TabsList1"));
+                Assert.DoesNotContain("class=\"AccordionList\"", Host.Part(html, "MeltaBex1"));
+            }
+        }
+
+        [Fact]
         public void TrialExpired()
         {
             using (Host host = new Host(Host.Set("TabsList1", "InstallDate", "01/01/2020 00:00:00")))

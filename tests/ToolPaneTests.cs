@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using Xunit;
 
 namespace Tests
@@ -51,6 +53,18 @@ namespace Tests
         }
     
         [Fact]
+        public void ListEditorOnASiteWithoutAListToView()
+        {
+            using (Host host = new Host(Host.Set("MeltaBex1", "SiteName", Team, "ListName", Tasks, "GroupField", Status),
+                farm: farm => farm.Descendants("list").Single(l => (string)l.Attribute("title") == "Tasks").SetAttributeValue("deny", "contoso\\carol")))
+            {
+                string pane = host.Get("user=contoso%5Ccarol&edit=MeltaBex1");
+                Assert.Contains(Selected(Team) + "/team</option>", pane);
+                Assert.DoesNotContain(">Tasks</option>", pane);
+            }
+        }
+
+        [Fact]
         public void FieldOrTemplateSwitch()
         {
             using (Host host = new Host())
@@ -63,6 +77,21 @@ namespace Tests
                 pane = host.Post(pane, query, new Dictionary<string, string> { { "ACEditor$ctl07", "0" } });
                 Assert.DoesNotContain("name=\"ACEditor$ctl09\"", pane);
                 Assert.Contains("name=\"ACEditor$ctl08\"", pane);
+            }
+        }
+
+        [Fact]
+        public void AdvListEditorOnAnotherSiteAndOnAWebWithoutEvents()
+        {
+            System.Action<XDocument> calendar = farm => farm.Descendants("web").Single(w => (string)w.Attribute("url") == Team)
+                .Add(new XElement("list", new XAttribute("id", System.Guid.NewGuid()), new XAttribute("title", "Team calendar"), new XAttribute("template", "106"),
+                    new XElement("view", new XAttribute("title", "Team view"))));
+            using (Host host = new Host(Host.Set("AdvWebPart1", "SiteUrl", Team, "ListName", "Team calendar", "ViewName", "Team view"), farm: calendar))
+            {
+                string pane = host.Get("user=contoso%5Calice&edit=AdvWebPart1");
+                Assert.Contains(Selected("Team calendar") + "Team calendar</option>", pane);
+                Assert.Contains(Selected("Team view") + "Team view</option>", pane);
+                Assert.Contains("OpenInfotContent", host.Get("user=contoso%5Calice&edit=AdvWebPart1", "team/"));
             }
         }
 

@@ -82,7 +82,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists
         public DataView GetDataViewFromList(ref string errorMessage)
         {
             // Check if view is valid, else ignore
-            if (!string.IsNullOrEmpty(Connection))
+            if (!string.IsNullOrEmpty(Connection) && List != null)
             {
                 if (HasView(List, Connection))
                 {
@@ -270,18 +270,20 @@ namespace CyvaLix.Web.UI.WebControls.Lists
                 {
                     if (template.IndexOf("[Row.") != -1)
                     {
-                        // Replaces tokens one at a time from the left. Each replacement is spliced
-                        // in, so a field value that itself contains "[Row." would be processed
-                        // again.
-                        while (template.IndexOf("[Row.") != -1)
+                        // Replaces tokens one at a time from the left. The search goes on after
+                        // each spliced-in value, so a field value that itself contains "[Row." is
+                        // not processed again.
+                        int searchPos = 0;
+                        while (template.IndexOf("[Row.", searchPos) != -1)
                         {
-                            int startPos = template.IndexOf("[Row.");
+                            int startPos = template.IndexOf("[Row.", searchPos);
                             var endPos = template.IndexOf("]", startPos);
                             var templateRowBefore = template.Substring(0, startPos);
                             var templateRowOptions = template.Substring(startPos + 5, endPos - startPos - 5);
                             var templateRowAfter = template.Substring(endPos + 1, template.Length - endPos - 1);
                             var templateRowValue = GetItemFieldValue(item, templateRowOptions);
                             template = templateRowBefore + templateRowValue + templateRowAfter;
+                            searchPos = templateRowBefore.Length + (templateRowValue ?? "").Length;
                         }
                     }
                 }
@@ -382,16 +384,19 @@ namespace CyvaLix.Web.UI.WebControls.Lists
                 }
 
                 int fieldId;
-                // With a numeric index, the field type comes from List.Fields[0], not from the
-                // indexed field. The value therefore gets that field's formatting.
+                // With a numeric index, the field at that index gives the type, and its internal
+                // name is used for the formatting below.
                 if (int.TryParse(optionValue, out fieldId))
                 {
-                    spField = List.Fields[0];
+                    spField = List.Fields[fieldId];
                     returnValue = item[fieldId];
+                    optionValue = spField.InternalName;
                 }
                 else
                 {
-                    spField = IsGuid ? List.Fields[lookupGuid] : List.Fields[optionValue];
+                    // A display name that no field has gives null here rather than the indexer's
+                    // exception.
+                    spField = IsGuid ? List.Fields[lookupGuid] : List.Fields.Cast<SPField>().FirstOrDefault(f => f.Title == optionValue);
                     returnValue = IsGuid ? item[lookupGuid] : item[optionValue];
                     // Display-name lookup failed, so this retries with the internal name. The
                     // value read above still used the original name.
@@ -416,7 +421,8 @@ namespace CyvaLix.Web.UI.WebControls.Lists
                         // Is User Field
                         var userField = (SPFieldUser) spField;
                         // Multi-user fields give a collection. Names are joined with ", " and
-                        // there is no trailing separator after the last name.
+                        // there is no trailing separator after the last name. A group has no user,
+                        // so its stored name is shown.
                         if (userField.GetFieldValue(returnValue.ToString()) is SPFieldUserValueCollection)
                         {
                             // Multivalue, loop through all and extract user names
@@ -426,7 +432,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists
                             foreach (SPFieldUserValue val in users)
                             {
                                 count ++;
-                                returnValue = (string) returnValue + val.User.Name;
+                                returnValue = (string) returnValue + (val.User != null ? val.User.Name : val.LookupValue);
                                 if (count<users.Count) returnValue = (string) returnValue + ", ";
                             }
                         }
@@ -434,7 +440,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists
                         {
                             var userValue = (SPFieldUserValue) userField.GetFieldValue(returnValue.ToString());
                             var user = userValue.User;
-                            returnValue = user.Name;
+                            returnValue = user != null ? user.Name : userValue.LookupValue;
                         }
                     }
                     else

@@ -308,7 +308,7 @@ namespace MeltaBex.MeltaBex
            
 
             //Title
-            if (this.ListName != null && string.IsNullOrEmpty(this.Title))
+            if (!string.IsNullOrEmpty(this.ListName) && string.IsNullOrEmpty(this.Title))
             {
                 // A list name set with an empty title takes the list's own title, only while Title
                 // is still empty.
@@ -495,8 +495,9 @@ namespace MeltaBex.MeltaBex
              
 
                 using (SPSite site = new SPSite(siteName))
+                using (SPWeb web = site.OpenWeb())
                 {
-                    SPList curList = site.OpenWeb().Lists[new Guid(listName)];
+                    SPList curList = web.Lists[new Guid(listName)];
 
                     // An anonymous viewer has no user object, so the list's anonymous permission
                     // mask decides instead.
@@ -534,9 +535,10 @@ namespace MeltaBex.MeltaBex
         protected string GetListName(string siteName, string listName)
         {
             using (SPSite site = new SPSite(siteName))
+            using (SPWeb web = site.OpenWeb())
             {
                 // Passing false to GetList does not require the list's root folder to be fetched.
-                return site.OpenWeb().Lists.GetList(new Guid(listName), false).Title;
+                return web.Lists.GetList(new Guid(listName), false).Title;
             }
         }
 

@@ -88,7 +88,7 @@ namespace CalleLia.TabsList
         this.Page.ClientScript.RegisterClientScriptInclude("JQuery", this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "CalleLia.Altjquery.min.js"));
       // jQuery UI is always included, since the tabs depend on it whichever jQuery copy is used.
       this.Page.ClientScript.RegisterClientScriptInclude("CalleLiaJQueryUI", this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "CalleLia.Altjquery-ui.min.js"));
-      if (this.ListName != null && string.IsNullOrEmpty(this.Title))
+      if (!string.IsNullOrEmpty(this.ListName) && string.IsNullOrEmpty(this.Title))
         this.Title = this.GetListName(this.SiteName, this.ListName);
       // Zero means unset, so the title falls back to size 11.
       if (this.TitleFontSize == 0)
@@ -162,8 +162,9 @@ namespace CalleLia.TabsList
       SPSecurity.RunWithElevatedPrivileges(() =>
       {
         using (SPSite spSite = new SPSite(siteName))
+        using (SPWeb spWeb = spSite.OpenWeb())
         {
-          SPList list = spSite.OpenWeb().Lists[new Guid(listName)];
+          SPList list = spWeb.Lists[new Guid(listName)];
           SPBasePermissions permissions = SPBasePermissions.ViewListItems;
           // Anonymous visitors have no current user, so the list's anonymous permission mask
           // decides instead.
@@ -190,7 +191,8 @@ namespace CalleLia.TabsList
     protected string GetListName(string siteName, string listName)
     {
       using (SPSite spSite = new SPSite(siteName))
-        return spSite.OpenWeb().Lists.GetList(new Guid(listName), false).Title;
+      using (SPWeb spWeb = spSite.OpenWeb())
+        return spWeb.Lists.GetList(new Guid(listName), false).Title;
     }
 
     /// <summary>

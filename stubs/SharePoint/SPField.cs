@@ -152,8 +152,13 @@ namespace Microsoft.SharePoint
         public SPFieldUserValue(SPWeb web, string fieldValue)
         {
             id = int.Parse(fieldValue.Substring(0, fieldValue.IndexOf(";#")), CultureInfo.InvariantCulture);
+            LookupValue = fieldValue.Substring(fieldValue.IndexOf(";#") + 2);
         }
 
+        /// <summary>The stored name: a user's or a group's.</summary>
+        public string LookupValue { get; }
+
+        /// <summary>Null for a group, as no user has its id.</summary>
         public SPUser User { get { return SPFarmFile.Current.Users.FirstOrDefault(u => u.ID == id); } }
     }
 

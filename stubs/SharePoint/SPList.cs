@@ -49,9 +49,14 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                return All.FirstOrDefault(l => string.Equals(l.Title, strListName, StringComparison.OrdinalIgnoreCase))
-                    ?? throw new ArgumentException("List '" + strListName + "' does not exist at site with URL '" + web.Url + "'.");
+                return TryGetList(strListName) ?? throw new ArgumentException("List '" + strListName + "' does not exist at site with URL '" + web.Url + "'.");
             }
+        }
+
+        /// <summary>By title; null when no list has it.</summary>
+        public SPList TryGetList(string listTitle)
+        {
+            return All.FirstOrDefault(l => string.Equals(l.Title, listTitle, StringComparison.OrdinalIgnoreCase));
         }
 
         public SPList this[Guid uniqueID]

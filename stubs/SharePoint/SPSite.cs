@@ -9,7 +9,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.SharePoint
 {
-    /// <summary>The farm file: &lt;farm&gt; with &lt;user id login name/&gt; and &lt;site url&gt;&lt;web url deny&gt;&lt;list …/&gt;&lt;/web&gt;&lt;/site&gt;.</summary>
+    /// <summary>The farm file: &lt;farm&gt; with &lt;user id login name/&gt; and &lt;site url admins&gt;&lt;web url deny&gt;&lt;list …/&gt;&lt;/web&gt;&lt;/site&gt;.</summary>
     public class SPFarmFile
     {
         public static SPFarmFile Current { get; private set; }
@@ -190,6 +190,12 @@ namespace Microsoft.SharePoint
         public SPListCollection Lists { get { return new SPListCollection(this); } }
 
         public SPUser CurrentUser { get { return Site.User; } }
+
+        /// <summary>Whether the current user's login is in the site's admins attribute.</summary>
+        public bool UserIsSiteAdmin
+        {
+            get { return CurrentUser != null && ((string)Site.Element.Attribute("admins") ?? "").Split(',').Any(a => string.Equals(a.Trim(), CurrentUser.LoginName, StringComparison.OrdinalIgnoreCase)); }
+        }
 
         public bool AllowUnsafeUpdates { get; set; }
 

@@ -152,16 +152,20 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
             string strResult = "To create a template use [Row.ColumnName] to inject the specified column. The Sharepoint view has the following columns registered:<br>&nbsp;<br>";
 
             SPWeb web = GetCurrentWeb();
-            SPList list = web.Lists["Events"];
+            // A web without a list titled "Events" gives no field rows.
+            SPList list = web.Lists.TryGetList("Events");
             strResult += "<table cellspacing=\"0\" cellpadding=\"0\" border=\"0\">";
             strResult += "<tr>";
             strResult += "<td>Internal Name</td>";
             strResult += "</tr>";
-            foreach (SPField field in list.Fields)
+            if (list != null)
             {
-                strResult += "<tr>";
-                strResult += "<td>" + field.InternalName + "</td>";
-                strResult += "</tr>";
+                foreach (SPField field in list.Fields)
+                {
+                    strResult += "<tr>";
+                    strResult += "<td>" + field.InternalName + "</td>";
+                    strResult += "</tr>";
+                }
             }
             strResult += "</table>";
 
@@ -225,21 +229,31 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
             Controls.Add(new LiteralControl("<br>&nbsp;<br>"));
         }
 
+        private readonly List<SPSite> openedSites = new List<SPSite>();
+
         /// <summary>
         /// An empty URL falls back to the web of the current request context; otherwise a site is
-        /// opened from the typed URL.
+        /// opened from the typed URL, and disposed when the editor unloads.
         /// </summary>
         protected SPWeb GetCurrentWeb()
         {
             if (!string.IsNullOrEmpty(txtSiteUrl.Text))
             {
                 SPSite site = new SPSite(txtSiteUrl.Text);
+                openedSites.Add(site);
                 return site.OpenWeb();
             }
             else
             {
                 return SPContext.Current.Web;
             }
+        }
+
+        protected override void OnUnload(EventArgs e)
+        {
+            foreach (SPSite site in openedSites)
+                site.Dispose();
+            base.OnUnload(e);
         }
 
         #region Event Handler
@@ -269,6 +283,8 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
                 }
                 else
                 {
+                    if (site != SPContext.Current.Site)
+                        site.Dispose();
                     // Lists are reloaded before views so the view list reflects the newly selected
                     // list.
                     LoadLists();
@@ -315,8 +331,8 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
         }
 
         /// <summary>
-        /// Loads the part's values into the controls. The site URL is set before the list selection
-        /// so that LoadViews reads lists from the saved site.
+        /// Loads the part's values into the controls. The site URL is set and the lists reloaded
+        /// from it before the list selection, so that LoadViews reads lists from the saved site.
         /// </summary>
         public override void SyncChanges()
         {
@@ -329,6 +345,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
                 txtTitleUrl.Text = part.TitleUrl;
                 
                 txtSiteUrl.Text = part.SiteUrl;
+                LoadLists();
                 txtContentTemplate.Text = part.ContentTemplate;
                 txtDetailsTemplate.Text = part.DetailsTemplate;
 

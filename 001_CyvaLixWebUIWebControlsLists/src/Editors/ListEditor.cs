@@ -209,22 +209,25 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
         protected void LoadFields(DropDownList ddl)
         {
             ddl.Items.Clear();
+            // With no list to choose, as on a site without a list the user can view, no field is
+            // listed.
+            if (String.IsNullOrEmpty(ddlList.SelectedValue))
+                return;
 
             // Runs with elevated rights, so visibility is checked against the current user through
             // CurrentUserCanView rather than the elevated account.
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 using (SPSite site = new SPSite(ddlSite.SelectedValue))
+                using (SPWeb web = site.OpenWeb())
                 {
                     string ListID = ddlList.SelectedValue;
-                    // new Guid throws if no list is selected (empty value), so the site must have
-                    // at least one list visible to the user.
-                    string Title = site.OpenWeb().Lists.GetList(new Guid(ListID), false).Title;
+                    string Title = web.Lists.GetList(new Guid(ListID), false).Title;
 
                     if (String.IsNullOrEmpty(Title))
-                        Title = site.OpenWeb().Lists[0].Title;
+                        Title = web.Lists[0].Title;
 
-                    SPList list = site.OpenWeb().Lists[new Guid(ListID)];
+                    SPList list = web.Lists[new Guid(ListID)];
 
                     if (list != null && CurrentUserCanView(list))
                     {
@@ -258,8 +261,9 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 using (SPSite site = new SPSite(ddlSite.SelectedValue))
+                using (SPWeb web = site.OpenWeb())
                 {
-                    foreach (SPList list in site.OpenWeb().Lists)
+                    foreach (SPList list in web.Lists)
                     {
                         if (CurrentUserCanView(list))
                         {
@@ -270,8 +274,8 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
             });           
             
             ddlList.AutoPostBack = true;
-            // Each call attaches the handler again, so repeated refreshes can run
-            // ddlList_SelectedIndexChanged more than once per change.
+            // The handler is detached first, so repeated refreshes attach it only once.
+            ddlList.SelectedIndexChanged -= new EventHandler(ddlList_SelectedIndexChanged);
             ddlList.SelectedIndexChanged += new EventHandler(ddlList_SelectedIndexChanged);   
         }
 
@@ -294,6 +298,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
                         {
                             ddlSite.Items.Add(new ListItem(CreateFriendlyName(web.ServerRelativeUrl), web.Url));
                         }
+                        web.Dispose();
                     }
 
                     ddlSite.AutoPostBack = true;
@@ -348,8 +353,9 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 using (SPSite site = new SPSite(ddlSite.SelectedValue))
+                using (SPWeb web = site.OpenWeb())
                 {
-                    foreach (SPList list in site.OpenWeb().Lists)
+                    foreach (SPList list in web.Lists)
                     {
                         if (CurrentUserCanView(list))
                         {
@@ -360,6 +366,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
             });             
             
             ddlList.AutoPostBack = true;
+            ddlList.SelectedIndexChanged -= new EventHandler(ddlList_SelectedIndexChanged);
             ddlList.SelectedIndexChanged += new EventHandler(ddlList_SelectedIndexChanged);
             this.Controls.Add(ddlList);
         }
@@ -377,13 +384,13 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
                 ddlViews.Items.Clear();
                 ddlViews.Items.Add(new ListItem("No View selected", ""));
 
-                // SelectedValue is an empty string, not null, on an empty list, so an empty
-                // ddlList still reaches new Guid and throws.
-                if (ddlList.SelectedValue != null)
+                // SelectedValue is an empty string, not null, on an empty list.
+                if (!String.IsNullOrEmpty(ddlList.SelectedValue))
                 {
                     using (SPSite site = new SPSite(ddlSite.SelectedValue))
+                    using (SPWeb web = site.OpenWeb())
                     {
-                        SPList list = site.OpenWeb().Lists.GetList(new Guid(ddlList.SelectedValue), false);
+                        SPList list = web.Lists.GetList(new Guid(ddlList.SelectedValue), false);
 
                         if (CurrentUserCanView(list))
                         {

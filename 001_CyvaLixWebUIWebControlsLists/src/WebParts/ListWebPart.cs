@@ -216,18 +216,20 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
             return EditorPartCollection.Empty;
         }
 
+        private readonly List<SPSite> openedSites = new List<SPSite>();
+
         /// <summary>
-        /// A non-empty SiteName opens a web from that URL. Otherwise the web comes from the current
+        /// A non-empty SiteName opens a web from that URL; its site stays open while the web is in
+        /// use and is disposed when the part unloads. Otherwise the web comes from the current
         /// request context.
         /// </summary>
         protected SPWeb GetCurrentWeb()
         {
             if (!string.IsNullOrEmpty(SiteName))
             {
-                using (SPSite site = new SPSite(SiteName))
-                {
-                    return site.OpenWeb();
-                }
+                SPSite site = new SPSite(SiteName);
+                openedSites.Add(site);
+                return site.OpenWeb();
             }
             else
             {
@@ -238,6 +240,13 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
         protected SPListCollection GetLists()
         {
             return GetCurrentWeb().Lists;
+        }
+
+        protected override void OnUnload(EventArgs e)
+        {
+            foreach (SPSite site in openedSites)
+                site.Dispose();
+            base.OnUnload(e);
         }
 
         /// <summary>
@@ -278,7 +287,9 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
             bool debug;
             string strDebug;
 
-            debug = (Page.Request.Params["AccordionDebug"] == "1" ? true : false);
+            // The trace shows settings and stack traces, so only a site collection administrator
+            // gets it.
+            debug = (Page.Request.Params["AccordionDebug"] == "1" && SPContext.Current.Web.UserIsSiteAdmin ? true : false);
             strDebug = "";
 
             // Site and list access inside the delegate runs with elevated privileges.
@@ -527,7 +538,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
                                                 // Only the part with the same ID as this instance is
                                                 // written. An exception from any index 1 to 11 of a
                                                 // short record lands in the catch below, which
-                                                // leaves the part unchanged.
+                                                // leaves the part unchanged and says so.
                                                 foreach (ListWebPart listWebPart in manager.WebParts.Cast<WebPart>().Where(part => part.ID == this.ID).OfType<ListWebPart>())
                                                 {
                                                     listWebPart.SiteName = arrayRawData[0];
@@ -573,6 +584,10 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
                                             }
                                             catch
                                             {
+                                                this.Controls.Add(new LiteralControl("<br>Error restoring web part configuration!<br>"));
+                                            }
+                                            finally
+                                            {
                                                 if (manager.Web != null)
                                                 {
                                                     manager.Web.Dispose();
@@ -584,7 +599,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
                                     }
                                     else
                                     {
-                                        this.Controls.Add(new LiteralControl("<No record found for current web part!>"));
+                                        this.Controls.Add(new LiteralControl("<br>No record found for current web part!<br>"));
                                         if (debug)
                                             strDebug += "No record found for current web part<br>";
                                     }
