@@ -336,8 +336,8 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
                         try
                         {
                             using (SPSite ssite = new SPSite(siteName))
+                            using (SPWeb psite = ssite.OpenWeb())
                             {
-                                SPWeb psite = ssite.OpenWeb();
                                 SPListCollection lcol = psite.Lists;
 
                                 // Writes through psite in this block need unsafe updates. The flag
