@@ -83,11 +83,16 @@ namespace Microsoft.SharePoint
             if (user == null && userName != SPSecurity.SystemAccount) return SPBasePermissions.EmptyMask;
             for (XElement e = SecurityElement; e != null; e = e.Parent)
             {
-                string deny = (string)e.Attribute("deny") ?? "";
-                if (deny.Split(',').Any(d => string.Equals(d.Trim(), userName, StringComparison.OrdinalIgnoreCase)))
+                if (HasLogin((string)e.Attribute("deny"), userName))
                     return SPBasePermissions.EmptyMask;
             }
             return SPBasePermissions.FullMask;
+        }
+
+        /// <summary>Whether a comma-separated list of logins holds this one.</summary>
+        internal static bool HasLogin(string logins, string login)
+        {
+            return (logins ?? "").Split(',').Any(l => string.Equals(l.Trim(), login, StringComparison.OrdinalIgnoreCase));
         }
 
         public bool DoesUserHavePermissions(SPUser user, SPBasePermissions permissionMask)
@@ -194,7 +199,7 @@ namespace Microsoft.SharePoint
         /// <summary>Whether the current user's login is in the site's admins attribute.</summary>
         public bool UserIsSiteAdmin
         {
-            get { return CurrentUser != null && ((string)Site.Element.Attribute("admins") ?? "").Split(',').Any(a => string.Equals(a.Trim(), CurrentUser.LoginName, StringComparison.OrdinalIgnoreCase)); }
+            get { return CurrentUser != null && HasLogin((string)Site.Element.Attribute("admins"), CurrentUser.LoginName); }
         }
 
         public bool AllowUnsafeUpdates { get; set; }
