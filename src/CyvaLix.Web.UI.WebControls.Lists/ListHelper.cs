@@ -233,12 +233,12 @@ namespace CyvaLix.Web.UI.WebControls.Lists
                             int startPos = template.IndexOf("[IF.");
                             var endPos = template.IndexOf("]", startPos);
                             var templateIfBefore = template.Substring(0, startPos);
-                            var templateIfOptions = template.Substring(startPos + 4,
+                            var templateIfField = template.Substring(startPos + 4,
                                                                         endPos - startPos - 4);
                             // The text after the closing bracket of the IF tag. Its first [ENDIF]
                             // ends the section.
                             var templateIfAfter = template.Substring(endPos + 1, template.Length - endPos - 1);
-                            var ifContainsValue = GetItemFieldValue(item, templateIfOptions);
+                            var ifContainsValue = GetItemFieldValue(item, templateIfField);
                             int endifPos;
                             if (templateIfAfter.IndexOf("[ENDIF]") != -1)
                             {
@@ -279,9 +279,9 @@ namespace CyvaLix.Web.UI.WebControls.Lists
                             int startPos = template.IndexOf("[Row.", searchPos);
                             var endPos = template.IndexOf("]", startPos);
                             var templateRowBefore = template.Substring(0, startPos);
-                            var templateRowOptions = template.Substring(startPos + 5, endPos - startPos - 5);
+                            var templateRowField = template.Substring(startPos + 5, endPos - startPos - 5);
                             var templateRowAfter = template.Substring(endPos + 1, template.Length - endPos - 1);
-                            var templateRowValue = GetItemFieldValue(item, templateRowOptions);
+                            var templateRowValue = GetItemFieldValue(item, templateRowField);
                             template = templateRowBefore + templateRowValue + templateRowAfter;
                             searchPos = templateRowBefore.Length + (templateRowValue ?? "").Length;
                         }
@@ -331,30 +331,30 @@ namespace CyvaLix.Web.UI.WebControls.Lists
         {
             SPField spField = null;
             object returnValue = null;
-            string optionValue = "";
-            string optionField = "";
+            string fieldName = "";
+            string option = "";
             if (field.IndexOf(".") != -1)
             {
-                optionValue = field.Substring(0, field.IndexOf("."));
-                optionField = field.Substring(field.IndexOf(".") + 1);
+                fieldName = field.Substring(0, field.IndexOf("."));
+                option = field.Substring(field.IndexOf(".") + 1);
             }
             else
             {
-                optionValue = field;
+                fieldName = field;
             }
 
             Guid lookupGuid;
-            bool IsGuid = GuidTryParse(optionValue, out lookupGuid);
+            bool isGuid = GuidTryParse(fieldName, out lookupGuid);
             try
             {                            
                 // "Attachment" returns the URL of the first attachment by file name order. Any
                 // failure returns an empty string.
-                if (optionValue.ToUpper() == "ATTACHMENT")
+                if (fieldName.ToUpper() == "ATTACHMENT")
                 {
                     try
                     {
                         return SPHttpUtility.HtmlEncode(
-                            item.Attachments.Cast<string>().OrderBy(@file => @file).Select(
+                            item.Attachments.Cast<string>().OrderBy(file => file).Select(
                                 file =>
                                 SPUrlUtility.CombineUrl(item.Attachments.UrlPrefix,
                                                         file)).FirstOrDefault());
@@ -369,13 +369,13 @@ namespace CyvaLix.Web.UI.WebControls.Lists
                 // encoded absolute URL. Any other option gives an empty string.
                 if (List.BaseType == SPBaseType.DocumentLibrary)
                 {
-                    if (optionValue.ToUpper() == "NAME")
+                    if (fieldName.ToUpper() == "NAME")
                     {
-                        if (string.IsNullOrEmpty(optionField))
+                        if (string.IsNullOrEmpty(option))
                         {
                             returnValue = item.Name;
                         }
-                        else if (optionField.ToUpper() == "URL")
+                        else if (option.ToUpper() == "URL")
                         {
                             returnValue = item[SPBuiltInFieldId.EncodedAbsUrl];
                         }
@@ -383,35 +383,35 @@ namespace CyvaLix.Web.UI.WebControls.Lists
                     }
                 }
 
-                int fieldId;
+                int fieldIndex;
                 // With a numeric index, the field at that index gives the type, and its internal
                 // name is used for the formatting below.
-                if (int.TryParse(optionValue, out fieldId))
+                if (int.TryParse(fieldName, out fieldIndex))
                 {
-                    spField = List.Fields[fieldId];
-                    returnValue = item[fieldId];
-                    optionValue = spField.InternalName;
+                    spField = List.Fields[fieldIndex];
+                    returnValue = item[fieldIndex];
+                    fieldName = spField.InternalName;
                 }
                 else
                 {
                     // A display name that no field has gives null here rather than the indexer's
                     // exception.
-                    spField = IsGuid ? List.Fields[lookupGuid] : List.Fields.Cast<SPField>().FirstOrDefault(f => f.Title == optionValue);
-                    returnValue = IsGuid ? item[lookupGuid] : item[optionValue];
+                    spField = isGuid ? List.Fields[lookupGuid] : List.Fields.Cast<SPField>().FirstOrDefault(f => f.Title == fieldName);
+                    returnValue = isGuid ? item[lookupGuid] : item[fieldName];
                     // Display-name lookup failed, so this retries with the internal name. The
                     // value read above still used the original name.
                     if (spField == null)
                     {
-                        spField = List.Fields.GetFieldByInternalName(optionValue);
+                        spField = List.Fields.GetFieldByInternalName(fieldName);
                     }
                 }
 
                 // Replace with internalname to ease the parameters
-                if (IsGuid)
+                if (isGuid)
                 {
                     // GetFormattedValue below takes a name, so a GUID is swapped for the internal
                     // name.
-                    optionValue = item.Fields[lookupGuid].InternalName;
+                    fieldName = item.Fields[lookupGuid].InternalName;
                 }
 
                 if (spField != null && returnValue !=null)
@@ -432,8 +432,8 @@ namespace CyvaLix.Web.UI.WebControls.Lists
                             foreach (SPFieldUserValue val in users)
                             {
                                 count ++;
-                                returnValue = (string) returnValue + (val.User != null ? val.User.Name : val.LookupValue);
-                                if (count<users.Count) returnValue = (string) returnValue + ", ";
+                                returnValue = returnValue + (val.User != null ? val.User.Name : val.LookupValue);
+                                if (count<users.Count) returnValue = returnValue + ", ";
                             }
                         }
                         else
@@ -452,13 +452,13 @@ namespace CyvaLix.Web.UI.WebControls.Lists
                             var urlValue = (SPFieldUrlValue) urlField.GetFieldValue(returnValue.ToString());
                             // Without an option, or with ".Url", this gives the URL. Any other
                             // option gives the description.
-                            if (string.IsNullOrEmpty(optionField))
+                            if (string.IsNullOrEmpty(option))
                             {
                                 returnValue = urlValue.Url;
                             }
                             else
                             {
-                                returnValue = optionField.ToUpper().Equals("URL") ? urlValue.Url : urlValue.Description;
+                                returnValue = option.ToUpper().Equals("URL") ? urlValue.Url : urlValue.Description;
                             }
                         }
                         else if (spField is SPFieldCalculated)
@@ -472,17 +472,17 @@ namespace CyvaLix.Web.UI.WebControls.Lists
                         else if (spField is SPFieldCurrency)
                         {
                             // Is Currency Field
-                            returnValue = item.GetFormattedValue(optionValue);
+                            returnValue = item.GetFormattedValue(fieldName);
                         }
                         else if (spField is SPFieldDateTime)
                         {
                             // Is Date/Time Field
-                            returnValue = item.GetFormattedValue(optionValue);
+                            returnValue = item.GetFormattedValue(fieldName);
                         }
                         else if (spField is SPFieldLookup)
                         {
                             // Is Lookup Field
-                            returnValue = item.GetFormattedValue(optionValue);
+                            returnValue = item.GetFormattedValue(fieldName);
                         }
                         else if (spField is SPFieldBoolean)
                         {
@@ -501,8 +501,8 @@ namespace CyvaLix.Web.UI.WebControls.Lists
                         }
                         else if (spField is SPFieldMultiChoice)
                         {
-                            // Is Multiple Choise Field
-                            returnValue = item.GetFormattedValue(optionValue);
+                            // Is Multiple Choice Field
+                            returnValue = item.GetFormattedValue(fieldName);
                         }
                     }
 
@@ -521,7 +521,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists
             }
             catch (Exception exception)
             {
-                return "<span title=\"" + SPHttpUtility.HtmlEncode(exception.Message) + "\">Row not found: " + SPHttpUtility.HtmlEncode(optionValue) + "</span>";                
+                return "<span title=\"" + SPHttpUtility.HtmlEncode(exception.Message) + "\">Row not found: " + SPHttpUtility.HtmlEncode(fieldName) + "</span>";                
             }
         }
     }
