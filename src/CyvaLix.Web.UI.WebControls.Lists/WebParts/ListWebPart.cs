@@ -289,7 +289,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
 
             // The trace shows settings and stack traces, so only a site collection administrator
             // gets it.
-            debug = (Page.Request.Params["AccordionDebug"] == "1" && SPContext.Current.Web.UserIsSiteAdmin ? true : false);
+            debug = Page.Request.Params["AccordionDebug"] == "1" && SPContext.Current.Web.UserIsSiteAdmin;
             strDebug = "";
 
             // Site and list access inside the delegate runs with elevated privileges.
@@ -335,15 +335,15 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
                     {
                         try
                         {
-                            using (SPSite ssite = new SPSite(siteName))
-                            using (SPWeb psite = ssite.OpenWeb())
+                            using (SPSite storageSite = new SPSite(siteName))
+                            using (SPWeb storageWeb = storageSite.OpenWeb())
                             {
-                                SPListCollection lcol = psite.Lists;
+                                SPListCollection lcol = storageWeb.Lists;
 
-                                // Writes through psite in this block need unsafe updates. The flag
+                                // Writes through storageWeb in this block need unsafe updates. The flag
                                 // is reset near the end of the using block, but not when an
                                 // exception skips that line.
-                                psite.AllowUnsafeUpdates = true;
+                                storageWeb.AllowUnsafeUpdates = true;
 
                                 // The storage list is created on first use with Site,
                                 // Identification, Content and Restored columns. A failure here is
@@ -361,7 +361,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
                                         temp.Fields.Add("Identification", SPFieldType.Text, true);
                                         temp.Fields.Add("Content", SPFieldType.Text, true);
                                         temp.Fields.Add("Restored", SPFieldType.Boolean, true);
-                                        psite.Update();
+                                        storageWeb.Update();
                                         if (debug)
                                             strDebug += "done<br>";
                                     }
@@ -380,8 +380,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
 
                                 if (debug)
                                 {
-                                    SPWeb wp = SPContext.Current.Web;
-                                    currentSite = wp.ServerRelativeUrl;
+                                    currentSite = SPContext.Current.Web.ServerRelativeUrl;
                                     strDebug += "<b>currentSite = " + SPEncode.HtmlEncode(currentSite) + "</b><br>";
                                 }
 
@@ -398,7 +397,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
                                         // The order of these twelve values is the record format.
                                         // Restore reads them back by position 0 to 11, so any
                                         // change must be made in both places.
-                                        al = new System.Collections.ArrayList();
+                                        al = new ArrayList();
                                         al.Add(this.SiteName);
                                         al.Add(this.ListName);
                                         al.Add(this.ViewName);
@@ -423,27 +422,26 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
 
                                         if (debug)
                                             strDebug += "strContent = " + SPEncode.HtmlEncode(strContent) + "<br>";
-                                        SPWeb wp = SPContext.Current.Web;
-                                        currentSite = wp.ServerRelativeUrl;
+                                        currentSite = SPContext.Current.Web.ServerRelativeUrl;
                                         title = this.Title;
                                         if (debug)
                                             strDebug += "title = " + SPEncode.HtmlEncode(title) + "<br>";
 
-                                        SPQuery oQuery3 = new SPQuery();
+                                        SPQuery query = new SPQuery();
                                         // A record is keyed by the web part Title plus the current
                                         // web's server-relative URL. Two web parts with the same
                                         // title on one web share a record.
-                                        oQuery3.Query = @"<Where><And><Eq><FieldRef Name='Identification' /><Value Type='Text'>" + SPEncode.HtmlEncode(title) + @"</Value></Eq><Eq><FieldRef Name='Site' /><Value Type='Text'>" + SPEncode.HtmlEncode(currentSite) + @"</Value></Eq></And></Where>";
-                                        SPListItemCollection listItems3 = lcol[listName].GetItems(oQuery3);
-                                        listItems3.GetEnumerator();
+                                        query.Query = @"<Where><And><Eq><FieldRef Name='Identification' /><Value Type='Text'>" + SPEncode.HtmlEncode(title) + @"</Value></Eq><Eq><FieldRef Name='Site' /><Value Type='Text'>" + SPEncode.HtmlEncode(currentSite) + @"</Value></Eq></And></Where>";
+                                        SPListItemCollection listItems = lcol[listName].GetItems(query);
+                                        listItems.GetEnumerator();
                                         // With more than one match, only the first item is used.
-                                        if (listItems3.Count > 0)
+                                        if (listItems.Count > 0)
                                         {
                                             //Record was found update the content value
                                             if (debug)
                                                 strDebug += "Entry found, replacing value<br>";
 
-                                            SPListItem objItem = listItems3[0];
+                                            SPListItem objItem = listItems[0];
                                             // The write happens only when the content changed,
                                             // which avoids a new item version on every page load.
                                             if (objItem["Content"].ToString() != strContent)
@@ -480,17 +478,15 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
                                     if (debug)
                                         strDebug += "Entering restore mode<br>";
 
-                                    SPWeb wp = SPContext.Current.Web;
-
-                                    SPQuery oQuery3 = new SPQuery();
-                                    oQuery3.Query = @"<Where><And><Eq><FieldRef Name='Identification' /><Value Type='Text'>" + SPEncode.HtmlEncode(this.Title) + @"</Value></Eq><Eq><FieldRef Name='Site' /><Value Type='Text'>" + SPEncode.HtmlEncode(wp.ServerRelativeUrl) + @"</Value></Eq></And></Where>";
+                                    SPQuery query = new SPQuery();
+                                    query.Query = @"<Where><And><Eq><FieldRef Name='Identification' /><Value Type='Text'>" + SPEncode.HtmlEncode(this.Title) + @"</Value></Eq><Eq><FieldRef Name='Site' /><Value Type='Text'>" + SPEncode.HtmlEncode(SPContext.Current.Web.ServerRelativeUrl) + @"</Value></Eq></And></Where>";
                                     
-                                    SPListItemCollection listItems3 = lcol[listName].GetItems(oQuery3);
-                                    listItems3.GetEnumerator();
+                                    SPListItemCollection listItems = lcol[listName].GetItems(query);
+                                    listItems.GetEnumerator();
 
-                                    if (listItems3.Count > 0)
+                                    if (listItems.Count > 0)
                                     {
-                                        SPListItem objItem = listItems3[0];
+                                        SPListItem objItem = listItems[0];
 
                                         strContent = objItem["Content"].ToString();
                                         // Every piece still ends with the "¨" marker added at
@@ -609,7 +605,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists.WebParts
                                     this.Controls.Add(new LiteralControl("<br>Invalid backup mode, define 'backup' or 'restore'<br>"));
                                 }
 
-                                psite.AllowUnsafeUpdates = false;
+                                storageWeb.AllowUnsafeUpdates = false;
                             }
 
                             if (debug)
