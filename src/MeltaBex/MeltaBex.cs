@@ -351,7 +351,7 @@ namespace MeltaBex.MeltaBex
                     {
                         try
                         {
-                            //CusTomrigjts
+                            //Custom rights
                             if (this.HavePermission(this.SiteName, this.ListName))
                             {
                                 //Elevate Privilege
@@ -404,16 +404,16 @@ namespace MeltaBex.MeltaBex
                                     accor.GroupTemplate = this.GroupTemplate;
 
                                     //Bold Setting
-                                    accor.TitleBold = !this.TitleBold ? false : true;
+                                    accor.TitleBold = this.TitleBold;
 
                                     //Font Size for Titles
                                     accor.TitleFontSize = this.TitleFontSize;
 
                                     //Enable AJAX
-                                    accor.UseAjax = !this.UseAjax ? false : true;
+                                    accor.UseAjax = this.UseAjax;
 
                                     //Display Item Count
-                                    accor.DisplayItemCount = !this.DisplayItemCount ? false : true;
+                                    accor.DisplayItemCount = this.DisplayItemCount;
 
                                     //Limit Item Count
                                     accor.LimitItemCount = this.LimitItemCount;
@@ -424,7 +424,7 @@ namespace MeltaBex.MeltaBex
                                     //Hide Borders
                                     accor.HideBorders = this.HideBorders;
 
-                                    //Comma Seperated
+                                    //Comma Separated
                                     accor.CommaSeparated = this.CommaSeparated;
 
                                     //Switch Independent
@@ -556,7 +556,7 @@ namespace MeltaBex.MeltaBex
 
             string IsCollapsibleStr = (this.IsCollapsible ? "true" : "false");
 
-            string AlwayssOpenStr = (this.AlwaysOpen ? "true" : "false");
+            string AlwaysOpenStr = (this.AlwaysOpen ? "true" : "false");
 
             // Emits the client init call after the server markup so the script runs once the
             // document is ready. Argument order matters to initAccordionList: client id, collapsed
@@ -564,7 +564,7 @@ namespace MeltaBex.MeltaBex
             // string, always-open as a bare boolean. Example: AllCollapsed=false,
             // IsCollapsible=true, InitalOpen=2, AlwaysOpen=false gives ("ctl00_x","0",true, "2",
             // false).
-            writer.WriteLine("<script language=\"javascript\">AltjQuery(document).ready(function () { initAccordionList(\"" + ClientID + "\",\"" + AllCollapsedInt + "\"," + IsCollapsibleStr + ", \"" + InitalOpen + "\", " + AlwayssOpenStr + "); });</script>");
+            writer.WriteLine("<script language=\"javascript\">AltjQuery(document).ready(function () { initAccordionList(\"" + ClientID + "\",\"" + AllCollapsedInt + "\"," + IsCollapsibleStr + ", \"" + InitalOpen + "\", " + AlwaysOpenStr + "); });</script>");
         }
 
 
