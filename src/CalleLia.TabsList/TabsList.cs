@@ -77,14 +77,14 @@ namespace CalleLia.TabsList
     protected void CreateControl()
     {
       CssRegistration.Register("TabsListJQuery.css", true);
-      bool flag = true;
+      bool includeJQuery = true;
       // Bundled jQuery is included unless UseExistingJQuery is "1"; TabsOverrideJQuery set to "1"
       // forces it back on and wins over that setting.
       if (ConfigurationManager.AppSettings["GALVEVIK.UseExistingJQuery"] != null && ConfigurationSettings.AppSettings["GALVEVIK.UseExistingJQuery"] == "1")
-        flag = false;
+        includeJQuery = false;
       if (ConfigurationManager.AppSettings["GALVEVIK.TabsOverrideJQuery"] != null && ConfigurationSettings.AppSettings["GALVEVIK.TabsOverrideJQuery"] == "1")
-        flag = true;
-      if (flag)
+        includeJQuery = true;
+      if (includeJQuery)
         this.Page.ClientScript.RegisterClientScriptInclude("JQuery", this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "CalleLia.Altjquery.min.js"));
       // jQuery UI is always included, since the tabs depend on it whichever jQuery copy is used.
       this.Page.ClientScript.RegisterClientScriptInclude("CalleLiaJQueryUI", this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "CalleLia.Altjquery-ui.min.js"));
@@ -105,32 +105,30 @@ namespace CalleLia.TabsList
       if (!this.initLicence())
       {
         literal.Text = this.err;
-        this.Controls.Add((Control) literal);
+        this.Controls.Add(literal);
       }
       else if (!this.validateLicence())
       {
         literal.Text = this.err;
-        this.Controls.Add((Control) literal);
+        this.Controls.Add(literal);
       }
       else
       {
         // With no list chosen, nothing is rendered.
         if (string.IsNullOrEmpty(this.ListName))
           return;
-        SPSecurity.CodeToRunElevated codeToRunElevated = (SPSecurity.CodeToRunElevated) null;
         try
         {
           // The permission check uses the real user, while the list is then read with elevated
           // rights, so this check is the only access gate.
           if (this.HavePermission(this.SiteName, this.ListName))
           {
-            if (codeToRunElevated == null)
-              codeToRunElevated = (SPSecurity.CodeToRunElevated) (() =>
+            SPSecurity.RunWithElevatedPrivileges(() =>
               {
                 // ListName must be a list GUID string; any other value throws and ends in the
                 // generic error text.
-                SPList oSPList = this.GetLists()[new Guid(this.ListName)];
-                Tabs tabs = new Tabs(this.ContentType, oSPList, this.ViewName, this.ContentTemplate, this.GroupField, this.GroupSortingField, this.GroupSortingFieldDirection, this.ContentSortingField, this.ContentSortingFieldDirection, this._connection);
+                SPList list = this.GetLists()[new Guid(this.ListName)];
+                Tabs tabs = new Tabs(this.ContentType, list, this.ViewName, this.ContentTemplate, this.GroupField, this.GroupSortingField, this.GroupSortingFieldDirection, this.ContentSortingField, this.ContentSortingFieldDirection, this._connection);
                 tabs.ID = "Tabs";
                 tabs.ContentField = this.ContentField;
                 tabs.GroupTemplate = this.GroupTemplate;
@@ -142,16 +140,15 @@ namespace CalleLia.TabsList
                 tabs.ContentBeginCode = this.ContentBeginCode;
                 tabs.ContentEndCode = this.ContentEndCode;
                 tabs.LimitItemCount = this.LimitItemCount;
-                this.Controls.Add((Control) tabs);
+                this.Controls.Add(tabs);
               });
-            SPSecurity.RunWithElevatedPrivileges(codeToRunElevated);
           }
           else
-            this.Controls.Add((Control) new LiteralControl("This user does not have the permission to read this content."));
+            this.Controls.Add(new LiteralControl("This user does not have the permission to read this content."));
         }
         catch
         {
-          this.Controls.Add((Control) new LiteralControl("Error loading Tabs (CreateTabs)"));
+          this.Controls.Add(new LiteralControl("Error loading Tabs (CreateTabs)"));
         }
       }
     }
@@ -201,8 +198,8 @@ namespace CalleLia.TabsList
     public override EditorPartCollection CreateEditorParts()
     {
       ArrayList arrayList = new ArrayList();
-      arrayList.Add((object) new TabsConnectionEditor());
-      return new EditorPartCollection(base.CreateEditorParts(), (ICollection) arrayList);
+      arrayList.Add(new TabsConnectionEditor());
+      return new EditorPartCollection(base.CreateEditorParts(), arrayList);
     }
   }
 }
