@@ -298,7 +298,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists
 
                         if (SPContext.Current.Web.CurrentUser == null || item.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser, SPBasePermissions.ViewListItems))
                         {
-                            string currentGroup = helper.GetItemFieldValue(item, GroupField); ;
+                            string currentGroup = helper.GetItemFieldValue(item, GroupField);
                             if (string.IsNullOrEmpty(currentGroup))
                             {
                                 currentGroup = null;

@@ -151,7 +151,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
             txtContentTemplate.Width = Unit.Parse("250px");
             txtContentTemplate.Visible = false;
             txtContentTemplate.TextMode = TextBoxMode.MultiLine;
-            txtContentTemplate.Height = Unit.Parse("200px"); ;
+            txtContentTemplate.Height = Unit.Parse("200px");
             this.Controls.Add(txtContentTemplate);
         }
 
@@ -159,7 +159,7 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
         {
             txtGroupTemplate.Width = Unit.Parse("250px");
             txtGroupTemplate.TextMode = TextBoxMode.MultiLine;
-            txtGroupTemplate.Height = Unit.Parse("200px"); ;
+            txtGroupTemplate.Height = Unit.Parse("200px");
             this.Controls.Add(txtGroupTemplate);
         }
 
@@ -432,15 +432,15 @@ namespace CyvaLix.Web.UI.WebControls.Lists.Editors
         protected void CreateTitle(String Title, string Description)
         {
             // Description and title are concatenated into markup without encoding.
-            String penine = "<span style=\"color: #000000;\"";
+            String html = "<span style=\"color: #000000;\"";
 
             if (!String.IsNullOrEmpty(Description))
             {
-                penine = penine + " title=\"" + Description + "\"";
+                html = html + " title=\"" + Description + "\"";
             }
 
-            penine = penine + ">" + Title + ":</span><br>";
-            this.Controls.Add(new LiteralControl(penine));
+            html = html + ">" + Title + ":</span><br>";
+            this.Controls.Add(new LiteralControl(html));
         }
 
         protected void CreateSpacer()
